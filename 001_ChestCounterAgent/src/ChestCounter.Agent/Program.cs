@@ -83,19 +83,19 @@ internal class Program
                     var byType = new JsonArray();
                     foreach (var wanted in new[] { "Chest", "RareChest", "SpriteChest", "AmmoBox", "FoodBox" })
                     {
-                        JsonNode? row = null; foreach (var r in parsed["byType"]!.AsArray()) if (r?["type"]?.GetValue<string>() == wanted) { row = r; break; }
+                        JsonNode? row = null; foreach (var r in parsed["containerTypeDistribution"]!.AsArray()) if (r?["type"]?.GetValue<string>() == wanted) { row = r; break; }
                         int? Value(string key) => row?[key] is { } v ? v.GetValue<int>() : null;
-                        byType.Add(new JsonObject { ["type"] = wanted, ["opened"] = Value("opened") ?? 0, ["broken"] = Value("broken") ?? 0,
-                            ["ownerOpened"] = JsonValue.Create(Value("ownerOpened")), ["ownerBroken"] = JsonValue.Create(Value("ownerBroken")),
-                            ["teammatesOpened"] = JsonValue.Create(Value("teammatesOpened")), ["teammatesBroken"] = JsonValue.Create(Value("teammatesBroken")),
-                            ["unattributedOpened"] = Value("unattributedOpened") ?? 0, ["unattributedBroken"] = Value("unattributedBroken") ?? 0 });
+                        byType.Add(new JsonObject { ["type"] = wanted, ["opened"] = Value("openCount") ?? 0, ["broken"] = Value("brokenCount") ?? 0,
+                            ["ownerOpened"] = JsonValue.Create(Value("openedByOwnerCount")), ["ownerBroken"] = JsonValue.Create(Value("brokenByOwnerCount")),
+                            ["teammatesOpened"] = JsonValue.Create(Value("openedByTeammateCount")), ["teammatesBroken"] = JsonValue.Create(Value("brokenByTeammateCount")),
+                            ["unattributedOpened"] = Value("openedWithoutSearcherCount") ?? 0, ["unattributedBroken"] = Value("brokenWithoutSearcherCount") ?? 0 });
                     }
-                    var summary = parsed["chestAttribution"]!;
+                    var summary = parsed["searcherLabeling"]!;
                     var body = new JsonObject { ["schemaVersion"] = 1, ["match"] = new JsonObject {
                         ["matchId"] = hash, ["status"] = "parsed", ["parserVersion"] = "0.2.0", ["replaySource"] = "client",
-                        ["replayOwnerFound"] = parsed["replayOwnerFound"]?.DeepClone(), ["startedAt"] = parsed["matchStartedAtUtc"]?.DeepClone() ?? parsed["replayTimestamp"]?.DeepClone(),
-                        ["durationSeconds"] = parsed["durationSeconds"]?.DeepClone(), ["playlist"] = parsed["playlist"]?.DeepClone(), ["gameChangelist"] = parsed["changelist"]?.DeepClone(), ["byType"] = byType,
-                        ["coverage"] = new JsonObject { ["totalEvents"] = summary["totalEvents"]?.DeepClone(), ["attributedEvents"] = summary["attributedEvents"]?.DeepClone(), ["unattributedEvents"] = summary["unattributedEvents"]?.DeepClone() },
+                        ["replayOwnerFound"] = parsed["replayOwnerFound"]?.DeepClone(), ["startedAt"] = parsed["matchStartedAt"]?.DeepClone() ?? parsed["recordedAt"]?.DeepClone(),
+                        ["durationSeconds"] = parsed["lengthInSeconds"]?.DeepClone(), ["playlist"] = parsed["playlist"]?.DeepClone(), ["gameChangelist"] = parsed["changelist"]?.DeepClone(), ["byType"] = byType,
+                        ["coverage"] = new JsonObject { ["totalEvents"] = summary["chestCount"]?.DeepClone(), ["attributedEvents"] = summary["labeledCount"]?.DeepClone(), ["unattributedEvents"] = summary["unlabeledCount"]?.DeepClone() },
                         ["warnings"] = new JsonArray("Replay can omit vehicle-destroyed chests.", "Refilled-chest repeated opens and rewards are unverified.", "Unattributed events are not assigned to the owner.") } };
                     state.Queue.Add(new QueueEntry { Id = hash, Payload = body }); state.Failures.Remove(hash); Save(); Console.WriteLine("Parsed replay " + hash[..12]);
                 }
