@@ -1,6 +1,6 @@
 internal static class Program
 {
-    private static string AgentPath => Path.Combine(AppContext.BaseDirectory, "agent", "ChestCounter.Agent.exe");
+    internal static string AgentPath => Path.Combine(AppContext.BaseDirectory, "agent", "ChestCounter.Agent.exe");
     private static string ParserPath => Path.Combine(AppContext.BaseDirectory, "agent", "parser", "ParserPoc.exe");
 
     [STAThread]
