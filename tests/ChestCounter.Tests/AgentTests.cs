@@ -8,7 +8,7 @@ namespace ChestCounter.Tests;
 public class AgentTests
 {
     [Fact]
-    public void PairsParsesAndSyncsAReplay()
+    public async Task PairsParsesAndSyncsAReplay()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -50,7 +50,7 @@ public class AgentTests
             Assert.Equal("""{"type":"Chest","opened":5,"broken":3,"ownerOpened":2,"ownerBroken":1,"teammatesOpened":1,"teammatesBroken":1,"unattributedOpened":1,"unattributedBroken":1}""", chest.ToJsonString());
         }
         finally { api.Kill(); api.WaitForExit(); }
-        Assert.Contains("opened Chest=5, RareChest=1, SpriteChest=0, AmmoBox=1, FoodBox=0", served.Result);
+        Assert.Contains("opened Chest=5, RareChest=1, SpriteChest=0, AmmoBox=1, FoodBox=0", await served);
     }
 
     static bool Reachable(int port)
