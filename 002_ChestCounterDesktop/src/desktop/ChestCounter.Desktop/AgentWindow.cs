@@ -47,7 +47,7 @@ sealed class AgentWindow : Form
         {
             process.WaitForExit();
             Append($"> {string.Join(" ", arguments)}: exit code {process.ExitCode}");
-            BeginInvoke(new Action(() => { if (running == process) { running = null; startStop.Text = "Start"; } }));
+            Post(() => { if (running == process) { running = null; startStop.Text = "Start"; } });
         };
         Append("> " + string.Join(" ", arguments));
         process.Start();
@@ -58,5 +58,11 @@ sealed class AgentWindow : Form
 
     static string Quote(string argument) => "\"" + argument.Replace("\"", "\\\"") + "\"";
 
-    void Append(string line) => BeginInvoke(new Action(() => log.AppendText(line + Environment.NewLine)));
+    void Append(string line) => Post(() => log.AppendText(line + Environment.NewLine));
+
+    void Post(Action action)
+    {
+        try { BeginInvoke(action); }
+        catch (InvalidOperationException) when (IsDisposed || !IsHandleCreated) { }
+    }
 }
