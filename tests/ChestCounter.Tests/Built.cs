@@ -7,7 +7,7 @@ static class Built
     static readonly DirectoryInfo Output = new(AppContext.BaseDirectory);
     static readonly string Configuration = Output.Parent!.Name;
     public static readonly string Root = Output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-    public static readonly string Desktop = Path.Combine(Root, "002_ChestCounterDesktop", "src", "desktop", "ChestCounter.Desktop", "bin", Configuration, "net48");
+    public static readonly string Desktop = Path.Combine(Root, "src", "ChestCounter.Desktop", "bin", Configuration, "net48");
     public static readonly string Agent = Path.Combine(Desktop, "agent", "ChestCounter.Agent.exe");
     public static readonly string Parser = Path.Combine(Desktop, "agent", "parser", "ParserPoc.exe");
     public static readonly string Api = Path.Combine(Root, "stubs", "ChestCounterApi", "bin", Configuration, "net10.0", "ChestCounterApi.dll");
