@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace ChestCounter.Agent;
 
 public sealed class State
 {
-    public string ApiUrl { get; set; }
-    public string DeviceId { get; set; }
-    public string Secret { get; set; }
+    public string? ApiUrl { get; set; }
+    public string? DeviceId { get; set; }
+    public string? Secret { get; set; }
     public List<QueueEntry> Queue { get; set; } = new();
     public Dictionary<string, DateTime> Failures { get; set; } = new();
 }
